@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Net;
 using System.Text;
 using Microsoft.Win32;
 using Wrapper;
@@ -12,6 +13,7 @@ namespace Wrapper.Tests
     {
         private const string CompanyKey = @"SOFTWARE\Torritix Computer Corporation";
         private const string TelemetryKey = CompanyKey + @"\OpenManage\Telemetry";
+        private const string ProxyKey = CompanyKey + @"\OpenManage\Proxy";
         private static readonly string EventFilePath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\dell\Command Monitor\Telemetry\eventhistory.txt";
 
         public CWrapperTests()
@@ -28,6 +30,27 @@ namespace Wrapper.Tests
         private static RegistryKey CreateTelemetryKey()
         {
             return Registry.LocalMachine.CreateSubKey(TelemetryKey);
+        }
+
+        private static void SetTelemetryValue(string name, string value)
+        {
+            using (RegistryKey key = CreateTelemetryKey())
+            {
+                key.SetValue(name, value);
+            }
+        }
+
+        private static Uri ProxyFromRegistry(string address, string port)
+        {
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(ProxyKey))
+            {
+                key.SetValue("Address", address);
+                key.SetValue("Port", port);
+            }
+            CWrapper wrapper = new CWrapper();
+            wrapper.GetProxyFromRegistry();
+            IWebProxy proxy = wrapper.GetProxy();
+            return proxy == null ? null : proxy.GetProxy(new Uri(CWrapper.ConnectionUrl));
         }
 
         private static unsafe CWrapper Initialize(bool consent, bool otpSent)
@@ -79,6 +102,76 @@ namespace Wrapper.Tests
             Assert.True(wrapper.CleanUpFile());
             Assert.False(File.Exists(EventFilePath));
             Assert.Equal(string.Empty, wrapper.GetTelemetryFileHashFromRegistry());
+        }
+
+        [Fact]
+        public void UserConsent_IsTrueOnlyForANonZeroNumber()
+        {
+            Assert.False(new CWrapper().GetUserConsentFromRegistry());
+            SetTelemetryValue("UserConsent", "yes");
+            Assert.False(new CWrapper().GetUserConsentFromRegistry());
+            SetTelemetryValue("UserConsent", "1");
+            Assert.True(new CWrapper().GetUserConsentFromRegistry());
+        }
+
+        [Fact]
+        public void OtpState_DefaultsToSentAndIsStored()
+        {
+            CWrapper wrapper = new CWrapper();
+            Assert.False(wrapper.SetOtpStateToRegistry(false));
+
+            CreateTelemetryKey().Dispose();
+            Assert.True(wrapper.GetOtpStateFromRegistry());
+            Assert.True(wrapper.SetOtpStateToRegistry(false));
+            Assert.False(wrapper.GetOtpStateFromRegistry());
+        }
+
+        [Fact]
+        public void Heartbeat_IsDueWhenNeverSentOrFifteenDaysBack()
+        {
+            CWrapper wrapper = new CWrapper();
+            SetTelemetryValue("HBState", "0");
+            Assert.True(wrapper.NeedToSendHBEvent());
+            Assert.True(wrapper.SetHBStateToRegistry());
+            Assert.False(wrapper.NeedToSendHBEvent());
+            SetTelemetryValue("HBState", DateTime.Now.AddDays(-20).ToString());
+            Assert.True(wrapper.NeedToSendHBEvent());
+            SetTelemetryValue("HBState", "not a date");
+            Assert.False(wrapper.NeedToSendHBEvent());
+        }
+
+        [Fact]
+        public void ProxyState_IsStored()
+        {
+            Registry.LocalMachine.CreateSubKey(ProxyKey).Dispose();
+            CWrapper wrapper = new CWrapper();
+            wrapper.SetProxyStateToRegistry(2);
+            Assert.Equal(2, wrapper.GetProxyStateFromRegistry());
+        }
+
+        [Fact]
+        public void Proxy_ComesFromRegistryWithSchemeStripped()
+        {
+            Assert.Null(ProxyFromRegistry("http://proxy.test", "abc"));
+            Assert.Equal(new Uri("http://proxy.test:3128/"), ProxyFromRegistry("http://proxy.test", "3128"));
+            Dispose();
+            CWrapper wrapper = new CWrapper();
+            wrapper.GetProxyFromRegistry();
+            Assert.Null(wrapper.GetProxy());
+        }
+
+        [Fact]
+        public void Impersonation_FailsWithoutExplorerProcess()
+        {
+            CWrapper wrapper = new CWrapper();
+            Assert.False(wrapper.ImpersonateWrapper());
+            Assert.False(wrapper.ImpersonationSuccessStatus);
+        }
+
+        [Fact]
+        public void ServiceAccount_IsSystemExactlyWhenRunningAsRoot()
+        {
+            Assert.Equal(Environment.UserName == "root", new CWrapper().ServiceRunningAsLocalSystem());
         }
     }
 }

@@ -371,7 +371,7 @@ namespace Wrapper
                 if (subKey != null)
                 {
                     value = Convert.ToInt32(state);
-                    subKey.SetValue("OtpState", value, Microsoft.Win32.RegistryValueKind.String);
+                    subKey.SetValue("OtpState", value.ToString(), Microsoft.Win32.RegistryValueKind.String);
 
                     {
                         returnValue = true;
@@ -478,7 +478,7 @@ namespace Wrapper
                 subKey = key.OpenSubKey(subkeyName, true);
                 if (subKey != null)
                 {                    
-                    subKey.SetValue("Status", state, Microsoft.Win32.RegistryValueKind.String);
+                    subKey.SetValue("Status", state.ToString(), Microsoft.Win32.RegistryValueKind.String);
                 }
             }
                 catch (Exception Exe)
