@@ -183,6 +183,7 @@ namespace Wrapper
                     ImpersonationSuccessStatus = true;
 
                     boolVar = true;
+                    break;
                 }
             }
 
