@@ -168,7 +168,7 @@ namespace Wrapper
 
                     void* token = null;
 
-                    token = Module1.GetPrimaryToken(ptr.ToPointer());
+                    token = NativeMethods.GetPrimaryToken(ptr.ToPointer());
 
                     if (token != null)
                     {

@@ -3,7 +3,7 @@ using System.Runtime.InteropServices;
 
 namespace Wrapper
 {
-    internal static unsafe class Module1
+    internal static unsafe class NativeMethods
     {
         private const uint TOKEN_DUPLICATE = 0x0002;
         private const uint TOKEN_QUERY = 0x0008;
