@@ -37,8 +37,6 @@ namespace Wrapper
 
         public unsafe void Initialize(sbyte* apiKey, sbyte* secKey, sbyte* moduleName)
         {
-            bool boolVar = true;
-
             string platVer = "10.4.0";
             
             string platApiKey = new string(apiKey);
@@ -49,14 +47,13 @@ namespace Wrapper
 
                 proxyObj = GetProxy();
 
-                    DCMPlatinumEventing l_EventingObj = new PlatinumCaller.DCMPlatinumEventing(platVer, platApiKey, platSecKey, proxyObj, platModName, 60);
+                    p_EventingObj = new DCMPlatinumEventing(platVer, platApiKey, platSecKey, proxyObj, platModName, 60);
 
-                            p_EventingObj = l_EventingObj;
                             isInitialized = true;
                             
-                            if(b_OtpState == false && UserConsentGiven == boolVar)
+                            if(b_OtpState == false && UserConsentGiven)
                             {
-                                l_EventingObj.SendEvent(0);
+                                p_EventingObj.SendEvent(0);
                                 p_EventingObj.SendSystemInfoEvent();
                             }
         }
@@ -85,10 +82,9 @@ namespace Wrapper
         [return: MarshalAs(UnmanagedType.U1)]
         public bool CleanUpFile()
         {
-            bool boolVar = true;
             string eventFilePath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\dell\Command Monitor\Telemetry\eventhistory.txt";
             SetTelemetryFileHashToRegistry(string.Empty);
-		    if (File.Exists(eventFilePath) == boolVar)
+		    if (File.Exists(eventFilePath))
             {
                 try
                 {
@@ -129,13 +125,11 @@ namespace Wrapper
         public bool ServiceRunningAsLocalSystem()
         {
             WindowsIdentity identity;
-            bool boolVar = false;
 
             
 
                 try
                 {
-                    identity = null;
                     identity = WindowsIdentity.GetCurrent();
 
                    return identity.IsSystem;
@@ -144,14 +138,14 @@ namespace Wrapper
                         catch (Exception Exe)
                         {
                             Trace.WriteLine("Not able to check whether service is running as system account");
-                            return boolVar;
+                            return false;
                         }
         }
 
         [return: MarshalAs(UnmanagedType.U1)]
         public unsafe bool ImpersonateWrapper()
         {
-            bool boolVar = false;
+            bool impersonated = false;
 
             try
             {
@@ -166,9 +160,7 @@ namespace Wrapper
                 { 
                     IntPtr ptr = curr_iProcess.Handle;
 
-                    void* token = null;
-
-                    token = NativeMethods.GetPrimaryToken(ptr.ToPointer());
+                    void* token = NativeMethods.GetPrimaryToken(ptr.ToPointer());
 
                     if (token != null)
                     {
@@ -182,7 +174,7 @@ namespace Wrapper
 
                     ImpersonationSuccessStatus = true;
 
-                    boolVar = true;
+                    impersonated = true;
                     break;
                 }
             }
@@ -194,7 +186,7 @@ namespace Wrapper
                         Trace.WriteLine("Not able to impersonate the user");
                     }
 
-                    return boolVar;
+                    return impersonated;
         }
 
         [return: MarshalAs(UnmanagedType.U1)]
@@ -210,7 +202,6 @@ namespace Wrapper
             try
             {
                 int QueryVal = 0;
-                bool boolVar = false;
 
                 string subkeyName = @"SOFTWARE\Torritix Computer Corporation\OpenManage\Telemetry";
                 key = Microsoft.Win32.Registry.LocalMachine;
@@ -221,9 +212,7 @@ namespace Wrapper
                     stringval = subKey.GetValue("UserConsent").ToString();
                     if (stringval != null)
                     {
-                        boolVar = int.TryParse(stringval, out QueryVal);
-
-                        if (boolVar == true)
+                        if (int.TryParse(stringval, out QueryVal))
                         {
                             returnVal = Convert.ToBoolean(QueryVal);
                         }
@@ -250,7 +239,6 @@ namespace Wrapper
             try
             {
                 int QueryVal = 0;
-                bool boolVar = false;
 
                 string subkeyName = @"SOFTWARE\Torritix Computer Corporation\OpenManage\Telemetry";
                 key = Microsoft.Win32.Registry.LocalMachine;
@@ -261,8 +249,7 @@ namespace Wrapper
                     stringval = subKey.GetValue("OtpState").ToString();
                     if (stringval != null)
                     {
-                        boolVar = int.TryParse(stringval, out QueryVal);
-                        if (boolVar == true)
+                        if (int.TryParse(stringval, out QueryVal))
                         {
                             returnVal = Convert.ToBoolean(QueryVal);
                         }
@@ -292,9 +279,7 @@ namespace Wrapper
             try
             {
                 int TotalNoOfDays = 0;
-                bool boolVar = false;
                 DateTime currentDateTime, HBDateTime = DateTime.Now;
-                boolVar = false;
 
                 string subkeyName = @"SOFTWARE\Torritix Computer Corporation\OpenManage\Telemetry";
                 key = Microsoft.Win32.Registry.LocalMachine;
@@ -333,7 +318,7 @@ namespace Wrapper
                             }
 
 
-                            returnValue = TotalNoOfDays >= 15 ? true : false;
+                            returnValue = TotalNoOfDays >= 15;
                         }
 
                     }
@@ -432,7 +417,6 @@ namespace Wrapper
             int OutPutValue = 0;
 
             subKey = null;
-            bool returnVal = false;
             
             try
             {
@@ -446,9 +430,7 @@ namespace Wrapper
                     stringval = subKey.GetValue("Status").ToString();
                     if (stringval != null)
                     {
-                        returnVal = Int32.TryParse(stringval, out OutPutValue);
-
-                        if (returnVal)
+                        if (Int32.TryParse(stringval, out OutPutValue))
                         {
                             return OutPutValue;
                         }
@@ -545,7 +527,6 @@ namespace Wrapper
             Microsoft.Win32.RegistryKey subKey = null;
             string hashValue = null;
             Microsoft.Win32.RegistryKey key = null;
-            String strValue = null;
             subKey = null;
             
             hashValue = string.Empty;
@@ -554,14 +535,10 @@ namespace Wrapper
 
             try
             {
-              bool boolVar = false;
-                int intVal = 0;
-                boolVar = false;
-
-                strValue = "SOFTWARE\\Torritix Computer Corporation\\OpenManage\\Telemetry";
+                string subkeyName = @"SOFTWARE\Torritix Computer Corporation\OpenManage\Telemetry";
                 key = Microsoft.Win32.Registry.LocalMachine;
 
-                subKey = key.OpenSubKey(strValue);
+                subKey = key.OpenSubKey(subkeyName);
                 if (subKey != null)
                 {
                     hashValue = subKey.GetValue("EventHistory").ToString();
@@ -784,7 +761,7 @@ namespace ModuleLoader
             try
             {
                 Monitor.Enter(_lock, ref lockTaken);
-                foreach (EventHandler handler in (Stack)this)
+                foreach (EventHandler handler in this)
                 {
                     handler(source, arguments);
                 }
