@@ -149,16 +149,16 @@ namespace Wrapper
 
             try
             {
-                Process[] l_iProcess = Process.GetProcessesByName("explorer");
+                Process[] explorerProcesses = Process.GetProcessesByName("explorer");
 
-                if (l_iProcess.Length==0)
+                if (explorerProcesses.Length==0)
                 {                    
                     return false;
                 }
 
-                foreach (Process curr_iProcess in l_iProcess)
+                foreach (Process explorerProcess in explorerProcesses)
                 { 
-                    IntPtr ptr = curr_iProcess.Handle;
+                    IntPtr ptr = explorerProcess.Handle;
 
                     void* token = NativeMethods.GetPrimaryToken(ptr.ToPointer());
 
