@@ -195,7 +195,6 @@ namespace Wrapper
             Microsoft.Win32.RegistryKey subKey = null;
             string stringval = null;
             Microsoft.Win32.RegistryKey key = null;
-            subKey = null;
             bool returnVal = false;
 
 
@@ -232,7 +231,6 @@ namespace Wrapper
             Microsoft.Win32.RegistryKey subKey = null;
             string stringval = null;
             Microsoft.Win32.RegistryKey key = null;
-            subKey = null;
             bool returnVal = true;
 
 
@@ -272,7 +270,6 @@ namespace Wrapper
             Microsoft.Win32.RegistryKey key      = null;
             bool returnValue = false;
 
-            key = null;
             
             
 
@@ -343,7 +340,6 @@ namespace Wrapper
             Microsoft.Win32.RegistryKey subKey = null;
             bool returnValue = false;
 
-            key = null;
 
             int value = 0;
             try
@@ -379,7 +375,6 @@ namespace Wrapper
             bool returnValue = false;
 
             Microsoft.Win32.RegistryKey subKey = null;
-            key = null;
 
             DateTime dttime = DateTime.Now;
             try
@@ -416,7 +411,6 @@ namespace Wrapper
             Microsoft.Win32.RegistryKey key = null;
             int OutPutValue = 0;
 
-            subKey = null;
             
             try
             {
@@ -452,7 +446,6 @@ namespace Wrapper
             Microsoft.Win32.RegistryKey key;
 
             Microsoft.Win32.RegistryKey subKey = null;
-            key = null;
             try
             {
                    
@@ -476,7 +469,6 @@ namespace Wrapper
             Microsoft.Win32.RegistryKey subKey = null;
 
             Microsoft.Win32.RegistryKey key = null;
-            subKey = null;
 
             try
             {
@@ -527,7 +519,6 @@ namespace Wrapper
             Microsoft.Win32.RegistryKey subKey = null;
             string hashValue = null;
             Microsoft.Win32.RegistryKey key = null;
-            subKey = null;
             
             hashValue = string.Empty;
 
@@ -557,7 +548,6 @@ namespace Wrapper
             Microsoft.Win32.RegistryKey key;
 
             Microsoft.Win32.RegistryKey subKey = null;
-            key = null;
 
            
             try
